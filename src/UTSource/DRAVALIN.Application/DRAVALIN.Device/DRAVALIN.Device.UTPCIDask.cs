@@ -101,6 +101,7 @@ namespace DRAVALIN.Device
                 {
                     Ut.UtLogHandler.Instance().HandleError(new Ut.UtException(error.GetBaseException().ToString() + aRet), null);
                 }
+                Active = false;
             }
         }
         ~UTPCIDask()
@@ -129,6 +130,7 @@ namespace DRAVALIN.Device
                 }
                 else { Active = false; aRet = false; }
             }
+            Active = aRet;
 
             return aRet;
         }
