@@ -13,7 +13,7 @@ public class DASK
     private const short ErrorInvalidPort = -2;
 
     // card handle -> output word of port 0; the board keeps it when the card is released
-    private static readonly Dictionary<ushort, uint> m_Outputs = new Dictionary<ushort, uint>();
+    private static readonly Dictionary<ushort, uint> m_Outputs = new Dictionary<ushort, uint> { { PCI_7432, 0 } };
     private static readonly HashSet<ushort> m_Registered = new HashSet<ushort>();
 
     public static short Register_Card(ushort aCardType, ushort aCardNumber)
@@ -23,10 +23,6 @@ public class DASK
             if (aCardType != PCI_7432 || aCardNumber != 0 || !m_Registered.Add(aCardType))
             {
                 return ErrorInvalidCard;
-            }
-            if (!m_Outputs.ContainsKey(aCardType))
-            {
-                m_Outputs[aCardType] = 0;
             }
             return (short)aCardType;
         }
