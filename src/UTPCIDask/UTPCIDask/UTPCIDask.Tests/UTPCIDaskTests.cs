@@ -25,11 +25,19 @@ namespace DRAVALIN.Device.Tests
             return (UTPCIDask)aDevice;
         }
 
-        private static UTPCIDask Initiated(IOType aType)
+        private static UTPCIDask Initiated(IOType aType, string aFile = "IOList.xml")
         {
-            UTPCIDask aDevice = Create(aType);
+            UTPCIDask aDevice = Create(aType, aFile);
             Assert.True(aDevice.Initiate());
             return aDevice;
+        }
+
+        // the shipped IO list with 16 points, only part of a 32-line port
+        private static string SixteenPointList()
+        {
+            string aFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "IOList16.xml");
+            File.WriteAllText(aFile, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "IOList.xml")).Replace("Count=\"32\"", "Count=\"16\""));
+            return aFile;
         }
 
         private static string StandardError(Action aAction)
@@ -45,6 +53,16 @@ namespace DRAVALIN.Device.Tests
         private static void Click(Label aLabel)
         {
             typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(aLabel, new object[] { EventArgs.Empty });
+        }
+
+        // the read thread refreshes the labels every 100 ms
+        private static void WaitForRed(Label aLabel)
+        {
+            Stopwatch aWatch = Stopwatch.StartNew();
+            while (aLabel.BackColor != Color.Red && aWatch.ElapsedMilliseconds < 3000)
+            {
+                Application.DoEvents();
+            }
         }
 
         [Fact]
@@ -180,11 +198,7 @@ namespace DRAVALIN.Device.Tests
                 // the read thread refreshes the labels while the form is shown
                 Label aBuzzer = (Label)aForm.Controls.Find("labelBuzzer", true).Single();
                 aDevice.Output(3, true);
-                Stopwatch aWatch = Stopwatch.StartNew();
-                while (aBuzzer.BackColor != Color.Red && aWatch.ElapsedMilliseconds < 3000)
-                {
-                    Application.DoEvents();
-                }
+                WaitForRed(aBuzzer);
                 Assert.Equal(Color.Red, aBuzzer.BackColor);
                 aSetupForm.Hide();
 
@@ -193,6 +207,17 @@ namespace DRAVALIN.Device.Tests
                 aSetupForm.Detach();
                 Assert.Null(aForm.Parent);
                 aSetupForm.Hide();
+            }
+
+            // a partly used port is polled too: the inputs follow the outputs wired to them
+            using (UTPCIDask aDevice = Initiated(IOType.IO_IN_OUT, SixteenPointList()))
+            using (Form aForm = (Form)aDevice.GetSetupForm())
+            {
+                ((iSetupForm)aForm).Show(null);
+                Label aStop = (Label)aForm.Controls.Find("labelEmergencyStop", true).Single();
+                aDevice.Output(3, true);
+                WaitForRed(aStop);
+                Assert.Equal(Color.Red, aStop.BackColor);
             }
         }
 
@@ -209,6 +234,16 @@ namespace DRAVALIN.Device.Tests
             Assert.Equal("", aLog);
             Assert.False(aDevice.Active);
 
+            using (UTPCIDask aSecond = Initiated(IOType.IO_OUT))
+            {
+                aSecond.ReadOutput((ushort)0);
+                Assert.DoesNotContain(aSecond.OutputNode, n => n.Status);
+            }
+
+            // also when the outputs fill only part of a port
+            aDevice = Initiated(IOType.IO_OUT, SixteenPointList());
+            aDevice.Output(0, true);
+            aDevice.Dispose();
             using (UTPCIDask aSecond = Initiated(IOType.IO_OUT))
             {
                 aSecond.ReadOutput((ushort)0);

@@ -80,7 +80,7 @@ namespace DRAVALIN.Device
             {
                 if (m_Type == IOType.IO_IN_OUT || m_Type == IOType.IO_OUT)
                 {
-                    int ByteCount = m_OutputNode.Length / SinglePortNum;
+                    int ByteCount = (m_OutputNode.Length + SinglePortNum - 1) / SinglePortNum;
                     for (ushort i = 0; i < ByteCount; i++)
                     {
                         Output(i, 0);
@@ -362,7 +362,7 @@ namespace DRAVALIN.Device
                 {
                     if (m_Type == IOType.IO_IN_OUT || m_Type == IOType.IO_IN)
                     {
-                        ByteCount = m_DICount / SinglePortNum;
+                        ByteCount = (m_DICount + SinglePortNum - 1) / SinglePortNum;
                         for (int i = 0; i < ByteCount; i++)
                         {
                             UInt32 Value = 0;
@@ -377,7 +377,7 @@ namespace DRAVALIN.Device
                     }
                     else
                     {
-                        ByteCount = m_DOCount / SinglePortNum;
+                        ByteCount = (m_DOCount + SinglePortNum - 1) / SinglePortNum;
                         for (int i = 0; i < ByteCount; i++)
                         {
                             ReadOutput((ushort)i);
