@@ -80,8 +80,8 @@ namespace DRAVALIN.Device
             {
                 if (m_Type == IOType.IO_IN_OUT || m_Type == IOType.IO_OUT)
                 {
-                    int ByteCount = (m_OutputNode.Length + SinglePortNum - 1) / SinglePortNum;
-                    for (ushort i = 0; i < ByteCount; i++)
+                    int PortCount = (m_OutputNode.Length + SinglePortNum - 1) / SinglePortNum;
+                    for (ushort i = 0; i < PortCount; i++)
                     {
                         Output(i, 0);
                     }
@@ -353,7 +353,7 @@ namespace DRAVALIN.Device
 
         private void ThreadProc()
         {
-            int ByteCount = 0;
+            int PortCount = 0;
             while (!m_IsTerminate)
             {
                 this.m_ReadWaitHandle.WaitOne(100);
@@ -362,8 +362,8 @@ namespace DRAVALIN.Device
                 {
                     if (m_Type == IOType.IO_IN_OUT || m_Type == IOType.IO_IN)
                     {
-                        ByteCount = (m_DICount + SinglePortNum - 1) / SinglePortNum;
-                        for (int i = 0; i < ByteCount; i++)
+                        PortCount = (m_DICount + SinglePortNum - 1) / SinglePortNum;
+                        for (int i = 0; i < PortCount; i++)
                         {
                             UInt32 Value = 0;
                             Value = Input((ushort)i);
@@ -377,8 +377,8 @@ namespace DRAVALIN.Device
                     }
                     else
                     {
-                        ByteCount = (m_DOCount + SinglePortNum - 1) / SinglePortNum;
-                        for (int i = 0; i < ByteCount; i++)
+                        PortCount = (m_DOCount + SinglePortNum - 1) / SinglePortNum;
+                        for (int i = 0; i < PortCount; i++)
                         {
                             ReadOutput((ushort)i);
                         }
