@@ -298,15 +298,15 @@ namespace DRAVALIN.Device
             if (sender is Label && m_IO != null)
             {
                 Label label = sender as Label;
-                int Type = Convert.ToInt32(label.AccessibleDescription);
+                int Index = Convert.ToInt32(label.AccessibleDescription);
                 if (label.BackColor == Color.Blue)
                 {
-                    m_IO.Output(Type, true);
+                    m_IO.Output(Index, true);
                     label.BackColor = Color.Red;
                 }
                 else
                 {
-                    m_IO.Output(Type, false);
+                    m_IO.Output(Index, false);
                     label.BackColor = Color.Blue;
                 }
             }
