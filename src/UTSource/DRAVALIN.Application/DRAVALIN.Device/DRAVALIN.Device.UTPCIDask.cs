@@ -333,10 +333,7 @@ namespace DRAVALIN.Device
 
         public int GetIOIndex(bool bIn, string aName)
         {
-            int aRet = -1;
-            aRet = Array.FindIndex(bIn ? m_InputNode : m_OutputNode, i => i.Name == aName);
-
-            return aRet;
+            return Array.FindIndex(bIn ? m_InputNode : m_OutputNode, i => i.Name == aName);
         }
         #region 私有方法
 
@@ -365,8 +362,7 @@ namespace DRAVALIN.Device
                         PortCount = (m_DICount + SinglePortNum - 1) / SinglePortNum;
                         for (int i = 0; i < PortCount; i++)
                         {
-                            UInt32 Value = 0;
-                            Value = Input((ushort)i);
+                            UInt32 Value = Input((ushort)i);
                             AnalyzeInput(i, Value);
                         }
 
