@@ -34,7 +34,7 @@ namespace DRAVALIN.Device
 
         private const string ELEMENT_INDEX = "Index";
         #endregion
-        #region 争量定义
+        #region 變量定義
 
         private ushort m_CardType;
         private ushort m_CardNum;
